@@ -3,6 +3,9 @@ using UnityEngine;
 
 namespace FPVDrone
 {
+    /// <summary>Flight modes in the order T cycles through them.</summary>
+    internal enum FlightMode { Assist, Angle, Acro }
+
     /// <summary>
     /// The vehicle. Simulated by its owner's client, which sends its state over the network.
     /// Carries the signal link: while the pilot is alive and the drone is within range, the

@@ -69,7 +69,7 @@ namespace FPVDrone
             return cache;
         }
 
-        internal static GameObject NewDrone(Transform parent)
+        internal static GameObject NewDrone(Transform parent = null)
         {
             var go = UnityEngine.Object.Instantiate(Template(ref _droneTemplate, "drone.glb", "FPVDroneModel"), parent, false);
             go.name = "FPVDroneModel";
@@ -78,7 +78,7 @@ namespace FPVDrone
             go.SetActive(true);
             return go;
         }
-        internal static GameObject NewRemote(Transform parent)
+        internal static GameObject NewRemote(Transform parent = null)
         {
             var go = UnityEngine.Object.Instantiate(Template(ref _remoteTemplate, "remote.glb", "FPVRemoteModel"), parent, false);
             go.name = "FPVRemoteModel";
@@ -124,6 +124,18 @@ namespace FPVDrone
                 px[y * 64 + x] = new Color32(255, 255, 255, (byte)(a * 255));
             }
             _dot.SetPixels32(px); _dot.Apply(); return _dot;
+        }
+
+        /// <summary>Soft round particle material: additive for fire, alpha blended for smoke and the blur discs. Each is built once.</summary>
+        internal static Material ParticleMaterial(bool additive)
+        {
+            var m = additive ? _particleAdd : _particleAlpha;
+            if (m) return m;
+            var sh = Shader.Find(additive ? "Legacy Shaders/Particles/Additive" : "Legacy Shaders/Particles/Alpha Blended");
+            if (!sh) sh = Shader.Find("Sprites/Default");
+            m = new Material(sh) { name = additive ? "FPVParticleAdd" : "FPVParticleAlpha", mainTexture = SoftDot() };
+            if (additive) _particleAdd = m; else _particleAlpha = m;
+            return m;
         }
 
         internal static AudioClip Motor

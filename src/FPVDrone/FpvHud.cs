@@ -207,7 +207,7 @@ namespace FPVDrone
 
             if (Time.time < _helpUntil)
             {
-                string help = (int)f.Mode == (int)DroneFlight.Mode.Assist
+                string help = f.Mode == FlightMode.Assist
                     ? "ASSIST: mouse look · W fly to crosshair · S back · A/D strafe · Space/Ctrl up/down · Shift fast · LMB detonate · T mode · V chase · E disconnect"
                     : f.Acro
                         ? "ACRO: mouse pitch/roll · A/D yaw · W/S throttle · Shift punch · LMB detonate · T mode · V chase · E disconnect"
