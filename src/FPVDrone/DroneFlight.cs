@@ -266,7 +266,7 @@ namespace FPVDrone
 
                 _mouse += look;
 
-                if (Mode == FlightMode.Angle)
+                if (Mode == FlightMode.Assist)
                 {
                     AimYaw = Mathf.Repeat(AimYaw + look.x, 360f);
                     AimPitch = Mathf.Clamp(AimPitch - look.y, -60f, 85f);
@@ -297,7 +297,7 @@ namespace FPVDrone
                         _acroThrottle = Mathf.Clamp01((left.y + 1f) * 0.5f); // left stick sets absolute throttle
                     }
                 }
-                else if (Mode == FlightMode.Angle)
+                else if (Mode == FlightMode.Assist)
                 {
                     AimYaw = Mathf.Repeat(AimYaw + right.x * 150f * dt, 360f);
                     AimPitch = Mathf.Clamp(AimPitch - right.y * 110f * dt, -60f, 85f);
@@ -309,7 +309,7 @@ namespace FPVDrone
                 }
                 else
                 {
-                    // Assist: left stick throttle/yaw, right stick steers
+                    // Angle: left stick throttle/yaw, right stick steers
                     _pitchIn = Mathf.Clamp(Axis("Forward", "Backward") + right.y, -1f, 1f);
                     _rollIn = Mathf.Clamp(Axis("Right", "Left") + right.x, -1f, 1f);
                     _thrIn = Mathf.Clamp(Axis("Jump", "Crouch") + left.y, -1f, 1f);
@@ -437,7 +437,7 @@ namespace FPVDrone
             Vector2 mouse = _mouse;
             _mouse = Vector2.zero;
 
-            if (Mode == FlightMode.Angle)
+            if (Mode == FlightMode.Assist)
             {
                 FlyAssist(dt, v, drag, motorsOn);
             }
@@ -459,7 +459,7 @@ namespace FPVDrone
             FpvNet.SendState(this);
         }
 
-        // --- Angle: flies towards the aim direction ---
+        // --- Assist: flies towards the aim direction ---
 
         /// <summary>
         /// The sticks ask for a velocity along the aim direction; the frame tilts to produce the
@@ -529,7 +529,7 @@ namespace FPVDrone
             return Vector3.ClampMagnitude(axis * (deg * Mathf.Deg2Rad * gain), limit);
         }
 
-        // --- Acro (rates) and Assist (tilt) ---
+        // --- Acro (rates) and Angle (tilt) ---
 
         private void FlyManual(float dt, Vector3 v, Vector2 mouse, bool motorsOn)
         {
@@ -582,7 +582,7 @@ namespace FPVDrone
                 return;
             }
 
-            // Acro: mouse and sticks set body rates directly. Assist: the frame is steered
+            // Acro: mouse and sticks set body rates directly. Angle: the frame is steered
             // onto a tilt referenced to level, keeping its heading.
             Vector3 rate;
             if (Acro)

@@ -280,13 +280,21 @@ namespace UnityEngine.InputSystem
                 case "leftStickY": leftStick.y.Value = value; return true;
                 case "rightStickX": rightStick.x.Value = value; return true;
                 case "rightStickY": rightStick.y.Value = value; return true;
-                case "leftTrigger": leftTrigger.Value = value; return true;
-                case "rightTrigger": rightTrigger.Value = value; return true;
+                case "leftTrigger": return Pull(leftTrigger, value);
+                case "rightTrigger": return Pull(rightTrigger, value);
             }
             var b = control == "buttonNorth" ? buttonNorth : control == "buttonEast" ? buttonEast
                 : control == "buttonSouth" ? buttonSouth : control == "buttonWest" ? buttonWest : null;
             if (b == null) return false;
             b.PressedFrame = Time.frameCount + 1;
+            return true;
+        }
+
+        // A trigger pulled past half way counts as pressed on the next frame.
+        static bool Pull(Controls.ButtonControl t, float value)
+        {
+            if (value > 0.5f && t.Value <= 0.5f) t.PressedFrame = Time.frameCount + 1;
+            t.Value = value;
             return true;
         }
     }

@@ -113,10 +113,9 @@ public class Hud : MonoBehaviour
 {
     public static Hud instance;
     public GameObject m_rootObject;
-    bool m_userHidden;
 
     private void Awake() { instance = this; }
-    public bool IsVisible() => !m_userHidden && m_rootObject && m_rootObject.activeInHierarchy;
+    public bool IsVisible() => m_rootObject && m_rootObject.activeInHierarchy;
 
     /// <summary>The game refreshes its bars and icons here; nothing is drawn in this stand-in.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -188,9 +187,9 @@ public class Terminal : MonoBehaviour
 public class Console : Terminal
 {
     public static Console instance;
-    bool m_visible;
     protected override void Awake() { instance = this; base.Awake(); }
-    public static bool IsVisible() => instance && instance.m_visible;
+    /// <summary>The console window stays closed; the host types into it directly.</summary>
+    public static bool IsVisible() => false;
 }
 
 public class Chat : MonoBehaviour
