@@ -113,20 +113,15 @@ namespace FPVDrone
             {
                 _effect = scene.GetPrefab(want);
                 if (!_effect) FpvPlugin.Warn("VanillaEffectPrefab '" + want + "' not found; no vanilla effect is spawned.");
-                else if (Networked(_effect)) { FpvPlugin.Warn("VanillaEffectPrefab '" + want + "' is a networked object; it is not spawned."); _effect = null; }
                 return _effect;
             }
             var found = scene.m_prefabs.Where(p => p && LooksLikeExplosion(p.name)).ToList();
             FpvPlugin.Log("Explosion effect candidates: " + (found.Count > 0 ? string.Join(", ", found.Select(p => p.name)) : "none"));
             // Sound-only prefabs (sfx_) come last, names that say "explosion" outright first.
-            _effect = found.Where(p => !Networked(p)).OrderBy(p => Rank(p.name)).FirstOrDefault();
+            _effect = found.OrderBy(p => Rank(p.name)).FirstOrDefault();
             if (_effect) FpvPlugin.Log("Explosion effect: " + _effect.name);
             return _effect;
         }
-
-        // Every client spawns the effect itself, so a prefab with its own network object would be
-        // copied to the others once per client and outlive the local Destroy.
-        static bool Networked(GameObject p) => p.GetComponentInChildren<ZNetView>(true);
 
         static bool LooksLikeExplosion(string name)
         {
