@@ -16,13 +16,18 @@ namespace FpvDrone.Tests
         /// <summary>Builds a fresh world (plugins stay loaded) and runs the lines; returns what was printed.</summary>
         internal static string Start(params string[] lines)
         {
-            return Capture(() =>
+            string o = Capture(() =>
             {
-                _host = new HostSession(System.Console.Out);
+                _host = new HostSession(new CurrentOut());
                 _host.Start();
                 foreach (var l in lines) _host.Execute(l);
             });
+            LoadLog ??= o;
+            return o;
         }
+
+        /// <summary>What the first start of the process printed, the plugins' load logs among it.</summary>
+        internal static string LoadLog;
 
         /// <summary>Runs more lines in the current world.</summary>
         internal static string Do(params string[] lines) => Capture(() => { foreach (var l in lines) _host.Execute(l); });
@@ -35,6 +40,14 @@ namespace FpvDrone.Tests
             try { a(); }
             finally { System.Console.SetOut(old); }
             return w.ToString();
+        }
+
+        /// <summary>Writes to whatever Console.Out is now, so the host's own printing is captured by Do as well.</summary>
+        sealed class CurrentOut : TextWriter
+        {
+            public override System.Text.Encoding Encoding => System.Console.Out.Encoding;
+            public override void Write(char c) => System.Console.Out.Write(c);
+            public override void Write(string s) => System.Console.Out.Write(s);
         }
 
         /// <summary>A static member of a plugin's internal class, read by name.</summary>

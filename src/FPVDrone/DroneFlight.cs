@@ -456,7 +456,7 @@ namespace FPVDrone
                 UpdateUnlinked(dt);
             }
 
-            FpvNet.SendState(this);
+            if (!Exploded) FpvNet.SendState(this);
         }
 
         // --- Assist: flies towards the aim direction ---
@@ -728,6 +728,7 @@ namespace FPVDrone
             if (ZoneSystem.instance && transform.position.y < ZoneSystem.instance.m_waterLevel - 0.3f)
             {
                 // Drones don't float
+                Exploded = true;
                 FpvNet.SendEnd();
                 if (Linked)
                 {

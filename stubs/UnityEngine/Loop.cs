@@ -146,8 +146,8 @@ namespace UnityEngine
 
         internal static void BeginFrame()
         {
-            foreach (var k in Queued) if (Held.Add(k)) Down.Add(k);
             foreach (var k in Released) if (Held.Remove(k)) Up.Add(k);
+            foreach (var k in Queued) if (Held.Add(k)) Down.Add(k);
             Queued.Clear(); Released.Clear();
             mouseDelta = _queuedMouse; _queuedMouse = Vector2.zero;
         }

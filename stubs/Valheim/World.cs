@@ -8,6 +8,7 @@ public static class ValheimWorld
 {
     public static readonly string[] Ingredients = { "Bronze", "FineWood", "Resin", "LeatherScraps", "SurtlingCore", "Wood" };
     public static readonly string[] Effects = { "fx_bomb_explosion", "fx_fireball_explosion" };
+    static readonly List<GameObject> EffectPrefabs = new List<GameObject>();
 
     /// <summary>Unloads the scene and starts the world, waking each part in the game's order.</summary>
     public static void Build()
@@ -36,13 +37,22 @@ public static class ValheimWorld
         sceneGo.SetActive(false);
         var scene = sceneGo.AddComponent<ZNetScene>();
         scene.m_prefabs.AddRange(items);
-        foreach (var n in Effects)
+        // The effect prefabs are assets in the game: made once, they outlive every world, so a
+        // reference to one stays good after the next world is built.
+        if (EffectPrefabs.Count == 0)
         {
-            var fx = new GameObject(n);
-            fx.transform.SetParent(holder.transform, false);
-            fx.AddComponent<ParticleSystem>();
-            scene.m_prefabs.Add(fx);
+            var fxHolder = new GameObject("_EffectPrefabs");
+            fxHolder.SetActive(false);
+            Object.DontDestroyOnLoad(fxHolder);
+            foreach (var n in Effects)
+            {
+                var fx = new GameObject(n);
+                fx.transform.SetParent(fxHolder.transform, false);
+                fx.AddComponent<ParticleSystem>();
+                EffectPrefabs.Add(fx);
+            }
         }
+        scene.m_prefabs.AddRange(EffectPrefabs);
         sceneGo.SetActive(true);
 
         new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();

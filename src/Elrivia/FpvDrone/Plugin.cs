@@ -154,7 +154,7 @@ namespace Elrivia.FpvDrone
                 if (fwd.sqrMagnitude < 0.01f) fwd = Vector3.ProjectOnPlane(_rot * Vector3.up, Vector3.up) * -1f;
                 Quaternion target = Quaternion.LookRotation(fwd.normalized, Vector3.up)
                     * Quaternion.Euler(0, Rate(yaw) * h, 0)
-                    * Quaternion.Euler(-pitch * Plugin.AngleMax.Value, 0, -roll * Plugin.AngleMax.Value);
+                    * Quaternion.Euler(pitch * Plugin.AngleMax.Value, 0, -roll * Plugin.AngleMax.Value);
                 // Eases toward the target at a rate that doesn't depend on step size: about 63% of
                 // the way every 0.1 s.
                 _rot = Quaternion.Slerp(_rot, target, 1f - Mathf.Exp(-10f * h));
@@ -163,7 +163,7 @@ namespace Elrivia.FpvDrone
             {
                 // Acro applies stick rates in the frame's own axes, so attitude holds when the
                 // sticks are centred.
-                _rot = _rot * Quaternion.Euler(-Rate(pitch) * h, Rate(yaw) * h, -Rate(roll) * h);
+                _rot = _rot * Quaternion.Euler(Rate(pitch) * h, Rate(yaw) * h, -Rate(roll) * h);
             }
             _rot = Quaternion.Normalize(_rot);
 
