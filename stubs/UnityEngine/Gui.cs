@@ -147,7 +147,6 @@ namespace UnityEngine
         public bool isPlaying { get; private set; }
         public void Play() => isPlaying = clip != null;
         public void Stop() => isPlaying = false;
-        public void PlayOneShot(AudioClip c, float scale = 1f) { }
     }
 
     public class AudioListener : Behaviour { }
@@ -174,10 +173,8 @@ namespace UnityEngine.UI
         public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
         public HorizontalWrapMode horizontalOverflow { get; set; }
-        public VerticalWrapMode verticalOverflow { get; set; }
     }
     public enum HorizontalWrapMode { Wrap, Overflow }
-    public enum VerticalWrapMode { Truncate, Overflow }
 
     public class Image : Graphic
     {
@@ -187,7 +184,6 @@ namespace UnityEngine.UI
     public class Outline : Behaviour
     {
         public Color effectColor { get; set; }
-        public Vector2 effectDistance { get; set; } = new Vector2(1, -1);
     }
 
     public class CanvasScaler : Behaviour
@@ -206,7 +202,6 @@ namespace UnityEngine.UI
         {
             readonly List<Action<float>> _listeners = new List<Action<float>>();
             public void AddListener(Action<float> a) => _listeners.Add(a);
-            public void RemoveAllListeners() => _listeners.Clear();
             public void Invoke(float v) { foreach (var l in _listeners.ToArray()) l(v); }
         }
         float _value;
@@ -229,7 +224,6 @@ namespace UnityEngine.UI
                 onValueChanged.Invoke(v);
             }
         }
-        public void SetValueWithoutNotify(float v) => _value = Mathf.Clamp(v, minValue, maxValue);
     }
 }
 

@@ -88,10 +88,7 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; } = EngineLoop.FrameTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float fixedTime { get; internal set; }
-        public static float unscaledTime => time;
-        public static float unscaledDeltaTime => deltaTime;
         public static int frameCount { get; internal set; }
-        public static float timeScale { get; set; } = 1f;
     }
 
     public static class Debug
@@ -130,7 +127,7 @@ namespace UnityEngine
     /// <summary>Keys and mouse: held, down this frame, and the mouse delta, fed by EngineLoop's callers.</summary>
     public static class Input
     {
-        static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>(), Down = new HashSet<KeyCode>(), Up = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>(), Down = new HashSet<KeyCode>();
         static readonly HashSet<KeyCode> Queued = new HashSet<KeyCode>(), Released = new HashSet<KeyCode>();
         static readonly HashSet<KeyCode> Tapped = new HashSet<KeyCode>();
         static Vector2 _queuedMouse;
@@ -146,25 +143,21 @@ namespace UnityEngine
 
         internal static void BeginFrame()
         {
-            foreach (var k in Released) if (Held.Remove(k)) Up.Add(k);
+            foreach (var k in Released) Held.Remove(k);
             foreach (var k in Queued) if (Held.Add(k)) Down.Add(k);
             Queued.Clear(); Released.Clear();
             mouseDelta = _queuedMouse; _queuedMouse = Vector2.zero;
         }
         internal static void EndFrame()
         {
-            Down.Clear(); Up.Clear();
+            Down.Clear();
             foreach (var k in Tapped) Released.Add(k);
             Tapped.Clear();
         }
 
         public static bool GetKey(KeyCode k) => Held.Contains(k);
         public static bool GetKeyDown(KeyCode k) => Down.Contains(k);
-        public static bool GetKeyUp(KeyCode k) => Up.Contains(k);
         public static bool GetMouseButton(int b) => GetKey(KeyCode.Mouse0 + b);
         public static bool GetMouseButtonDown(int b) => GetKeyDown(KeyCode.Mouse0 + b);
-        public static bool GetMouseButtonUp(int b) => GetKeyUp(KeyCode.Mouse0 + b);
-        public static float GetAxis(string axis) => axis == "Mouse X" ? mouseDelta.x : axis == "Mouse Y" ? mouseDelta.y : 0f;
-        public static float GetAxisRaw(string axis) => GetAxis(axis);
     }
 }

@@ -18,7 +18,6 @@ namespace UnityEngine
         public Vector3[] normals { get; set; } = new Vector3[0];
         public Vector2[] uv { get; set; } = new Vector2[0];
         public int[] triangles { get; set; } = new int[0];
-        public Color[] colors { get; set; }
         public Bounds bounds { get; set; }
         public void RecalculateNormals() { normals = _vertices.Select(_ => Vector3.up).ToArray(); }
         public void RecalculateBounds()
@@ -47,7 +46,6 @@ namespace UnityEngine
         Material _instance;
         public bool enabled { get; set; } = true;
         public Material sharedMaterial { get; set; }
-        public Material[] sharedMaterials { get => new[] { sharedMaterial }; set => sharedMaterial = value.FirstOrDefault(); }
         /// <summary>The first read makes a copy of the shared material that only this renderer uses.</summary>
         public Material material
         {
@@ -55,7 +53,6 @@ namespace UnityEngine
             set => sharedMaterial = _instance = value;
         }
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
-        public bool receiveShadows { get; set; } = true;
         public int sortingOrder { get; set; }
         public virtual Bounds bounds
         {
@@ -98,12 +95,7 @@ namespace UnityEngine
         public int renderQueue { get; set; } = 2000;
         public void SetFloat(string n, float v) => _floats[n] = v;
         public void SetInt(string n, int v) => _floats[n] = v;
-        public float GetFloat(string n) => _floats.TryGetValue(n, out var v) ? v : 0f;
-        public void SetColor(string n, Color c) { if (n == "_Color") color = c; }
-        public void SetTexture(string n, Texture t) { if (n == "_MainTex") mainTexture = t; }
         public void EnableKeyword(string k) => _keywords.Add(k);
-        public void DisableKeyword(string k) => _keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => _keywords.Contains(k);
     }
 
     public enum TextureFormat { RGBA32 = 4, ARGB32 = 5, RGB24 = 3 }
@@ -176,7 +168,6 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-        public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.tag == "MainCamera") ?? FindObjectOfType<Camera>();
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
@@ -198,9 +189,7 @@ namespace UnityEngine
         public float range { get; set; } = 10f;
         public Color color { get; set; } = Color.white;
         public int cullingMask { get; set; } = -1;
-        public LightShadows shadows { get; set; }
     }
-    public enum LightShadows { None, Hard, Soft }
 
     public static class RenderSettings
     {

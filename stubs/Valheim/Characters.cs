@@ -17,7 +17,6 @@ public class HitData
     public float m_pushForce;
     Character m_attacker;
     public void SetAttacker(Character attacker) => m_attacker = attacker;
-    public Character GetAttacker() => m_attacker;
 }
 
 public class Character : MonoBehaviour, IDestructible

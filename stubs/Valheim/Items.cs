@@ -109,8 +109,6 @@ public class Inventory
         if (item.m_stack <= 0) m_inventory.Remove(item);
         return true;
     }
-
-    public int CountItems(string name) => m_inventory.Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack);
 }
 
 public class Piece : MonoBehaviour

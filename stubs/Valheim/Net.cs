@@ -44,8 +44,6 @@ public class ZRoutedRpc
 
     public void Register(string name, Action<long> f) => m_functions[name] = (s, p) => f(s);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = (s, p) => f(s, (T)p.ReadObject(typeof(T)));
-    public void Register<T, U>(string name, Action<long, T, U> f) =>
-        m_functions[name] = (s, p) => f(s, (T)p.ReadObject(typeof(T)), (U)p.ReadObject(typeof(U)));
 
     /// <summary>
     /// Target 0 is everybody: this client gets it under its own id, and each peer's copy is
