@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum ForceMode { Force, Impulse, VelocityChange, Acceleration }
+    public enum ForceMode { Force }
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
     public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
     public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
@@ -72,7 +72,6 @@ namespace UnityEngine
         public float distance;
         public Collider collider;
         public Transform transform => collider ? collider.transform : null;
-        public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
     }
 
     public struct ContactPoint
@@ -88,27 +87,20 @@ namespace UnityEngine
         public Collider collider { get; internal set; }
         public GameObject gameObject => collider ? collider.gameObject : null;
         public Transform transform => collider ? collider.transform : null;
-        public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
         public int contactCount => Contacts.Length;
         public ContactPoint GetContact(int i) => Contacts[i];
-        public ContactPoint[] contacts => Contacts;
     }
 
     public class Rigidbody : Component
     {
-        Vector3 _force, _torque;
+        Vector3 _force;
         internal HashSet<Collider> Touching = new HashSet<Collider>();
         public float mass { get; set; } = 1f;
         public Vector3 linearVelocity { get; set; }
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
         public Vector3 angularVelocity { get; set; }
         public float linearDamping { get; set; }
         public float angularDamping { get; set; } = 0.05f;
-        public float drag { get => linearDamping; set => linearDamping = value; }
-        public float angularDrag { get => angularDamping; set => angularDamping = value; }
         public float maxAngularVelocity { get; set; } = 7f;
-        public bool useGravity { get; set; } = true;
-        public bool isKinematic { get; set; }
         public RigidbodyInterpolation interpolation { get; set; }
         public CollisionDetectionMode collisionDetectionMode { get; set; }
         public Vector3 centerOfMass { get; set; }
@@ -116,28 +108,15 @@ namespace UnityEngine
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 
-        public void AddForce(Vector3 f, ForceMode mode = ForceMode.Force)
-        {
-            if (mode == ForceMode.Force) _force += f;
-            else if (mode == ForceMode.Acceleration) _force += f * mass;
-            else if (mode == ForceMode.Impulse) linearVelocity += f / mass;
-            else linearVelocity += f;
-        }
-        public void AddTorque(Vector3 t, ForceMode mode = ForceMode.Force)
-        {
-            Vector3 local = Quaternion.Inverse(rotation) * t;
-            Vector3 acc = rotation * new Vector3(local.x / inertiaTensor.x, local.y / inertiaTensor.y, local.z / inertiaTensor.z);
-            if (mode == ForceMode.Force) _torque += acc; else angularVelocity += acc;
-        }
+        public void AddForce(Vector3 f, ForceMode mode = ForceMode.Force) => _force += f;
 
         internal void Integrate(float dt)
         {
-            if (isKinematic) { _force = _torque = Vector3.zero; return; }
-            Vector3 a = _force / mass + (useGravity ? Physics.gravity : Vector3.zero);
+            Vector3 a = _force / mass + Physics.gravity;
             linearVelocity = (linearVelocity + a * dt) * (1f / (1f + dt * linearDamping));
-            Vector3 w = (angularVelocity + _torque * dt) * (1f / (1f + dt * angularDamping));
+            Vector3 w = angularVelocity * (1f / (1f + dt * angularDamping));
             angularVelocity = Vector3.ClampMagnitude(w, maxAngularVelocity);
-            _force = _torque = Vector3.zero;
+            _force = Vector3.zero;
             float rate = angularVelocity.magnitude;
             if (rate > 1e-6f) transform.rotation = Quaternion.AngleAxis(rate * dt * Mathf.Rad2Deg, angularVelocity) * transform.rotation;
             Move(dt);
