@@ -117,15 +117,15 @@ namespace FpvDrone.Tests
         [Fact]
         public void F8_disconnect_drops_the_drone_which_becomes_an_item_in_the_world()
         {
-            Fpv.Launch("hold Space", "run 1", "release Space", "press E", "run 0.1");
+            Fpv.Launch("hold W", "run 1.2", "release W", "run 1", "press E", "run 0.1");
             Assert.Contains("standing", Game.Do("status"));
             Assert.DoesNotContain("FPVHeldRemote", Game.Do("scene"));
-            float top = Fpv.Drone.position.y;
-            Assert.True(top > 33f, top.ToString());
+            float dropped = Fpv.Drone.position.z;
             Game.Do("run 4");
             Assert.Null(GameObject.Find("FPVDroneLive"));
             var item = Object.FindObjectsOfType<ItemDrop>().Single(d => d.m_itemData.m_dropPrefab.name == "FPVDrone" && d.gameObject.activeInHierarchy);
             Assert.InRange(item.transform.position.y, 32f, 32.5f);
+            Assert.InRange(item.transform.position.z, dropped, dropped + 2f);
         }
 
         [Fact]

@@ -1,6 +1,6 @@
 // Stand-in for the engine's physics: rigid bodies integrating forces, gravity, damping and spin;
 // box colliders as world-aligned boxes; ray, sphere, line and overlap queries; contacts that stop
-// a body at a surface and report OnCollisionEnter. Written from how the plugins use them.
+// a body at a surface, slow its sliding by the material's dynamic friction and report OnCollisionEnter. Written from how the plugins use them.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -122,7 +122,8 @@ namespace UnityEngine
             Move(dt);
         }
 
-        // Sweeps the body's boxes along its velocity; at a surface it stops and loses the speed into it.
+        // Sweeps the body's boxes along its velocity; at a surface it stops, loses the speed into it and
+        // up to dynamicFriction times that speed along it.
         void Move(float dt)
         {
             var own = GetComponentsInChildren<Collider>().Where(c => c.enabled && !c.isTrigger).ToArray();
@@ -147,8 +148,15 @@ namespace UnityEngine
                 Vector3 rel = linearVelocity - otherVel;
                 if (!touched.ContainsKey(hit)) touched[hit] = (hit.bounds.ClosestPoint(transform.position), n, rel);
                 float into = Vector3.Dot(rel, n);
-                float bounce = own[0].sharedMaterial != null ? own[0].sharedMaterial.bounciness : 0f;
-                if (into < 0) linearVelocity -= n * (into * (1f + bounce));
+                var mat = own[0].sharedMaterial;
+                float bounce = mat != null ? mat.bounciness : 0f;
+                if (into < 0)
+                {
+                    linearVelocity -= n * (into * (1f + bounce));
+                    Vector3 along = rel - n * into;
+                    float grip = mat != null ? -into * mat.dynamicFriction : 0f;
+                    linearVelocity -= along.magnitude > grip ? along.normalized * grip : along;
+                }
                 delta = linearVelocity * dt * (1f - best);
                 delta -= n * Math.Min(0f, Vector3.Dot(delta, n));
             }
