@@ -1,6 +1,7 @@
 // Stand-in for the engine's physics: rigid bodies integrating forces, gravity, damping and spin;
 // box colliders as world-aligned boxes; ray, sphere, line and overlap queries; contacts that stop
-// a body at a surface, slow its sliding by the material's dynamic friction and report OnCollisionEnter. Written from how the plugins use them.
+// a body at a surface, slow its sliding by the material's dynamic friction and report
+// OnCollisionEnter. Written from how the plugins use them.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -155,7 +156,7 @@ namespace UnityEngine
                     linearVelocity -= n * (into * (1f + bounce));
                     Vector3 along = rel - n * into;
                     float grip = mat != null ? -into * mat.dynamicFriction : 0f;
-                    linearVelocity -= along.magnitude > grip ? along.normalized * grip : along;
+                    linearVelocity -= Vector3.ClampMagnitude(along, grip);
                 }
                 delta = linearVelocity * dt * (1f - best);
                 delta -= n * Math.Min(0f, Vector3.Dot(delta, n));

@@ -21,21 +21,28 @@ namespace Elrivia.FpvDrone
             if (_go != null) _go.SetActive(on);
         }
 
-        static void Build()
+        /// <summary>A screen-space overlay canvas, shared by the OSD and the settings panel.</summary>
+        internal static GameObject NewCanvas(string name, int sortingOrder)
         {
-            _go = new GameObject("FpvDroneOsd", typeof(Canvas), typeof(CanvasScaler));
-            var canvas = _go.GetComponent<Canvas>();
+            var go = new GameObject(name, typeof(Canvas), typeof(CanvasScaler));
+            var canvas = go.GetComponent<Canvas>();
             canvas.renderMode = RenderMode.ScreenSpaceOverlay;
             // A high sorting order draws the overlay above the game's own canvases.
-            canvas.sortingOrder = 30000;
-            var scaler = _go.GetComponent<CanvasScaler>();
+            canvas.sortingOrder = sortingOrder;
+            var scaler = go.GetComponent<CanvasScaler>();
             scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
             scaler.referenceResolution = new Vector2(1920f, 1080f);
             // Scales by height only, so text keeps its size relative to the screen height at any
             // aspect ratio.
             scaler.matchWidthOrHeight = 1f;
             // Kept across scene loads so the static references stay valid.
-            Object.DontDestroyOnLoad(_go);
+            Object.DontDestroyOnLoad(go);
+            return go;
+        }
+
+        static void Build()
+        {
+            _go = NewCanvas("FpvDroneOsd", 30000);
             Font font = Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
 
             // Lower corners are anchored with a 28-unit inset; the centre alert sits 80 units

@@ -36,17 +36,10 @@ namespace Elrivia.FpvDrone
 
         static void Build()
         {
-            // The raycaster lets the mouse reach the sliders.
-            _go = new GameObject("FpvDroneSettings", typeof(Canvas), typeof(CanvasScaler), typeof(GraphicRaycaster));
-            var canvas = _go.GetComponent<Canvas>();
-            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
             // One above the OSD so the panel covers it.
-            canvas.sortingOrder = 30001;
-            var scaler = _go.GetComponent<CanvasScaler>();
-            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            scaler.referenceResolution = new Vector2(1920f, 1080f);
-            scaler.matchWidthOrHeight = 1f;
-            Object.DontDestroyOnLoad(_go);
+            _go = Osd.NewCanvas("FpvDroneSettings", 30001);
+            // The raycaster lets the mouse reach the sliders.
+            _go.AddComponent<GraphicRaycaster>();
             _font = Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
 
             // A dark box in the middle of the screen: the title on top, then one row every 60 units.
