@@ -105,6 +105,8 @@ namespace FpvDrone.Tests
             o = Game.Do("pad buttonNorth", "run 1", "screen", "status");
             Assert.Contains("ANGLE", o);
             Assert.Contains("rot (335.00, 0.00, 0.00)", o);
+            // Full left stick yaws at MaxRate (67 degrees in 0.1 s); a forward stick tilts the nose down.
+            Assert.Contains("rot (20.00, 67.00, 0.00)", Game.Do("pad leftStickX 1", "run 0.1", "pad leftStickX 0", "pad rightStickY 1", "run 1", "pad rightStickY 0", "status"));
             Assert.Contains("RESET", Game.Do("pad rightTrigger 1", "run 0.5", "pad buttonEast", "run 0.02"));
             Assert.Equal(new Vector3(0f, 33.8f, 1.2f), DronePos);
             Assert.Contains("ACRO", Game.Do("pad buttonNorth", "run 0.02", "screen"));

@@ -147,13 +147,14 @@ namespace Elrivia.FpvDrone
         {
             if (_angleMode)
             {
-                // Heading comes from the frame's forward axis flattened to the horizontal.
+                // Yaw turns the frame about world up at the stick rate; the heading below then
+                // comes from the frame's forward axis flattened to the horizontal.
+                _rot = Quaternion.Euler(0, Rate(yaw) * h, 0) * _rot;
                 Vector3 fwd = Vector3.ProjectOnPlane(_rot * Vector3.forward, Vector3.up);
-                // Near vertical the flattened forward is almost zero, so the reversed up axis
-                // gives the heading instead.
-                if (fwd.sqrMagnitude < 0.01f) fwd = Vector3.ProjectOnPlane(_rot * Vector3.up, Vector3.up) * -1f;
+                // Near vertical the flattened forward is almost zero, so the up axis gives the
+                // heading instead: as it is with the nose down, reversed with the nose up.
+                if (fwd.sqrMagnitude < 0.01f) fwd = Vector3.ProjectOnPlane(_rot * Vector3.up, Vector3.up) * -Mathf.Sign((_rot * Vector3.forward).y);
                 Quaternion target = Quaternion.LookRotation(fwd.normalized, Vector3.up)
-                    * Quaternion.Euler(0, Rate(yaw) * h, 0)
                     * Quaternion.Euler(pitch * Plugin.AngleMax.Value, 0, -roll * Plugin.AngleMax.Value);
                 // Eases toward the target at a rate that doesn't depend on step size: about 63% of
                 // the way every 0.1 s.
