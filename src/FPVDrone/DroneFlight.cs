@@ -192,6 +192,10 @@ namespace FPVDrone
             mr.sharedMaterial = new Material(FpvAssets.ParticleMaterial(false)) { color = new Color(0.08f, 0.08f, 0.08f, 0f) };
             mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             mr.enabled = false;
+            // The disc's own mesh and material are destroyed with it.
+            var owned = go.AddComponent<DiscResources>();
+            owned.Mesh = mesh;
+            owned.Material = mr.sharedMaterial;
             return mr;
         }
 
@@ -218,9 +222,9 @@ namespace FPVDrone
                     mr.enabled = fade > 0.01f;
                     if (mr.enabled)
                     {
-                        Color c = mr.material.color;
+                        Color c = mr.sharedMaterial.color;
                         c.a = fade;
-                        mr.material.color = c;
+                        mr.sharedMaterial.color = c;
                     }
                 }
             }
@@ -822,6 +826,19 @@ namespace FPVDrone
             if (FpvSession.Flight == this)
             {
                 FpvSession.Forget(this);
+            }
+        }
+
+        /// <summary>Holds what MakeBlurDisc builds for one disc and destroys it with the disc.</summary>
+        private class DiscResources : MonoBehaviour
+        {
+            internal Mesh Mesh;
+            internal Material Material;
+
+            private void OnDestroy()
+            {
+                Destroy(Mesh);
+                Destroy(Material);
             }
         }
     }
