@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Reflection;
 using UnityEngine;
-using BepAudio = UnityEngine.Audio;
+using UnityEngine.Audio;
 
 namespace FPVDrone
 {
@@ -19,7 +19,7 @@ namespace FPVDrone
         internal static Sprite DroneIcon, RemoteIcon;
         static Texture2D _dot;
         static MethodInfo _loadImage;
-        static BepAudio.AudioMixerGroup _sfxGroup;
+        static AudioMixerGroup _sfxGroup;
         static bool _sfxSearched;   // group is looked up once the world is up
 
         static Transform Holder
@@ -269,7 +269,7 @@ namespace FPVDrone
             return MakeClip("fpv_boom", d, 44100);
         }
 
-        internal static BepAudio.AudioMixerGroup SfxGroup
+        internal static AudioMixerGroup SfxGroup
         {
             get
             {
