@@ -18,7 +18,7 @@ namespace FPVDrone
         internal Transform CamMount;
         internal Player Pilot;
         internal FlightMode Mode;
-        internal float AimYaw;   // angle mode: where the nose is pointed
+        internal float AimYaw;   // assist mode: where the crosshair is pointed
         internal float AimPitch;
         internal bool Chase;     // external chase camera instead of FPV
         internal float Throttle;
@@ -358,7 +358,7 @@ namespace FPVDrone
                         Detonate(transform.position);
                         return;
                     }
-                    if (FlightTime > 0.6f && (ZInput.GetKeyDown(Cfg.KeyExit.Value, true) || ZInput.GetButtonDown("JoyUse")))
+                    if (ZInput.GetKeyDown(Cfg.KeyExit.Value, true) || ZInput.GetButtonDown("JoyUse"))
                     {
                         FpvSession.Disconnect("DISCONNECTED");
                         return;
@@ -408,12 +408,12 @@ namespace FPVDrone
                 }
             }
 
-            float drag = Body.linearVelocity.magnitude;
+            float speed = Body.linearVelocity.magnitude;
             // With the motors off, volume follows the coasting props down.
             float motor = running ? 0.3f + Throttle * 0.7f : Mathf.Clamp01(_spin / 3000f) * 0.4f;
             _motor.volume = Mathf.MoveTowards(_motor.volume, motor * Cfg.MotorVolume.Value, dt * 3f);
             // Airspeed raises the pitch by 0.004 per m/s.
-            _motor.pitch = Mathf.Lerp(_motor.pitch, 0.65f + Throttle * 0.85f + drag * 0.004f, dt * 8f);
+            _motor.pitch = Mathf.Lerp(_motor.pitch, 0.65f + Throttle * 0.85f + speed * 0.004f, dt * 8f);
         }
 
         // ------------------------------------------------------------ flight
@@ -471,10 +471,10 @@ namespace FPVDrone
         /// </summary>
         private void FlyAssist(float dt, Vector3 v, Vector3 drag, bool motorsOn)
         {
-            Quaternion goodYaw = Quaternion.Euler(0f, AimYaw, 0f);
+            Quaternion goalYaw = Quaternion.Euler(0f, AimYaw, 0f);
 
             Vector3 ahead = Quaternion.Euler(AimPitch, AimYaw, 0f) * Vector3.forward;
-            Vector3 right = goodYaw * Vector3.right;
+            Vector3 right = goalYaw * Vector3.right;
             float speed = Cfg.TopSpeed.Value * (_boost ? 0.95f : 0.55f);
 
             // Velocity the sticks ask for, turned into a capped acceleration
@@ -505,9 +505,9 @@ namespace FPVDrone
             }
 
             // Tilt to match the demanded thrust
-            Quaternion goodTilt = Quaternion.FromToRotation(Vector3.up, need.normalized) * goodYaw;
+            Quaternion goalTilt = Quaternion.FromToRotation(Vector3.up, need.normalized) * goalYaw;
             // At dt 0.02 this blends about 27% of the way towards the wanted rate each step.
-            Body.angularVelocity = Vector3.Lerp(Body.angularVelocity, AttitudeRate(goodTilt, 7f, 10f), 1f - Mathf.Exp(-16f * dt));
+            Body.angularVelocity = Vector3.Lerp(Body.angularVelocity, AttitudeRate(goalTilt, 7f, 10f), 1f - Mathf.Exp(-16f * dt));
         }
 
         /// <summary>
