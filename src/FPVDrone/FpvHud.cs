@@ -225,12 +225,12 @@ namespace FPVDrone
             {
                 FpvSession.CameraPose(out _, out var ang);
                 var fwd = ang * Vector3.forward;
-                var right3 = ang * Vector3.right;
+                var rightAxis = ang * Vector3.right;
                 var up = ang * Vector3.up;
                 float pitch = Mathf.Asin(Mathf.Clamp(fwd.y, -1f, 1f)) * Mathf.Rad2Deg;
                 // Roll comes from how far the right axis has tipped against up. A level camera
                 // gives 0 pitch and 0 roll.
-                float roll = Mathf.Atan2(right3.y, up.y) * Mathf.Rad2Deg;
+                float roll = Mathf.Atan2(rightAxis.y, up.y) * Mathf.Rad2Deg;
                 // Treats Cfg.Fov as spanning the screen height, so 1080 px at 90 gives 12 px per
                 // degree. The offset is capped at 35% of the height to stay on screen.
                 float pxPerDeg = h / Cfg.Fov.Value;
