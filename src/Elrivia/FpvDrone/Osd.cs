@@ -107,9 +107,9 @@ namespace Elrivia.FpvDrone
             float dist = Vector3.Distance(pos, p.transform.position);
             // Splits the seconds left into minutes and seconds, e.g. 299.5 gives 4:59; both are
             // held at zero or above.
-            int s = Mathf.Max(0, (int)(battery / 60f)), sec = Mathf.Max(0, (int)(battery % 60f));
+            int min = Mathf.Max(0, (int)(battery / 60f)), sec = Mathf.Max(0, (int)(battery % 60f));
             _left.text = string.Format("{0:0} km/h    ALT {1:0} m    DIST {2:0} m", vel.magnitude * 3.6f, pos.y - ground, dist);
-            _right.text = string.Format("{0}    THR {1:0}%    BAT {2}:{3:00}", angle ? "ANGLE" : "ACRO", thr * 100f, s, sec)
+            _right.text = string.Format("{0}    THR {1:0}%    BAT {2}:{3:00}", angle ? "ANGLE" : "ACRO", thr * 100f, min, sec)
                         + (pad ? "" : "\nno gamepad: Space / Shift throttle, WASD, Q/E");
             // A crash message wins; otherwise a warning appears past 85% of range (195 m at 230)
             // or below 30 s of battery.

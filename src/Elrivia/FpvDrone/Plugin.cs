@@ -20,14 +20,14 @@ namespace Elrivia.FpvDrone
     public class Plugin : BaseUnityPlugin
     {
         public const string Guid = "elrivia.fpvdrone";
-        internal static ConfigEntry<KeyCode> Key, SettingsKey;
-        internal static ConfigEntry<float> MaxRate, Expo, ThrustG, Drag, CamTilt, Fov, Range, BatteryMin, Deadzone, AngleMax;
+        internal static ConfigEntry<KeyCode> LaunchKey, SettingsKey;
+        internal static ConfigEntry<float> MaxRate, Expo, ThrustG, Drag, CamTilt, Fov, Range, BatteryMinutes, Deadzone, AngleMax;
         internal static ConfigEntry<bool> HideHud, InvertPitch;
 
         private void Awake()
         {
             Log.Bind(Logger);
-            Key = Config.Bind("Controls", "LaunchKey", KeyCode.Home, "Keyboard key to launch / land the drone (Valheim uses every gamepad button, so launching is keyboard only).");
+            LaunchKey = Config.Bind("Controls", "LaunchKey", KeyCode.Home, "Keyboard key to launch / land the drone (Valheim uses every gamepad button, so launching is keyboard only).");
             SettingsKey = Config.Bind("Controls", "SettingsKey", KeyCode.End, "Opens the drone settings panel (sliders for sensitivity, thrust, camera).");
             Deadzone = Config.Bind("Controls", "Deadzone", 0.06f, "Stick deadzone.");
             InvertPitch = Config.Bind("Controls", "InvertPitch", false, "Pull back to dive instead of push forward.");
@@ -40,13 +40,13 @@ namespace Elrivia.FpvDrone
             Fov = Config.Bind("Camera", "Fov", 105f, "Field of view while flying.");
             HideHud = Config.Bind("Camera", "HideHud", true, "Hide the game HUD while flying.");
             Range = Config.Bind("Flight", "RangeMeters", 230f, "Signal range from your character (the world only streams around you).");
-            BatteryMin = Config.Bind("Flight", "BatteryMinutes", 5f, "Flight time per launch.");
+            BatteryMinutes = Config.Bind("Flight", "BatteryMinutes", 5f, "Flight time per launch.");
 
             var h = new Harmony(Guid);
             // Each type is patched on its own so one failed target doesn't stop the rest.
             foreach (var t in typeof(Plugin).Assembly.GetTypes())
                 try { h.CreateClassProcessor(t).Patch(); } catch (Exception e) { Log.Warn("patch " + t.Name + " failed: " + e.GetBaseException().Message); }
-            Log.Info("ready: press " + Key.Value + " to fly");
+            Log.Info("ready: press " + LaunchKey.Value + " to fly");
         }
 
         private void Update() { Drone.Tick(Time.deltaTime); }
@@ -91,7 +91,7 @@ namespace Elrivia.FpvDrone
             // closes the panel rather than landing.
             if (Settings.Open) { if (Input.GetKeyDown(KeyCode.Escape)) Settings.Close(); return; }
 
-            if (Input.GetKeyDown(Plugin.Key.Value) && !Console.IsVisible() && !(Chat.instance != null && Chat.instance.HasFocus()))
+            if (Input.GetKeyDown(Plugin.LaunchKey.Value) && !menuUp)
             {
                 if (Flying) Land(); else Launch(player);
             }
@@ -240,7 +240,7 @@ namespace Elrivia.FpvDrone
             _rot = Quaternion.LookRotation(fwd, Vector3.up);
             _vel = Vector3.zero;
             _crashed = false;
-            _battery = Plugin.BatteryMin.Value * 60f;
+            _battery = Plugin.BatteryMinutes.Value * 60f;
             if (why != null) Log.Info(why);
         }
 
@@ -300,7 +300,7 @@ namespace Elrivia.FpvDrone
             return AccessTools.GetDeclaredMethods(typeof(ZInput)).Where(m => m.IsStatic && m.ReturnType == typeof(bool) && !m.IsGenericMethod
                 && (m.Name.StartsWith("GetButton") || m.Name.StartsWith("GetJoy")));
         }
-        static bool Prefix(System.Reflection.MethodBase __originalMethod, object[] __args, ref bool __result)
+        static bool Prefix(MethodBase __originalMethod, object[] __args, ref bool __result)
         {
             if (!Drone.Flying) return true;
             // Calls whose first argument contains "Menu" go through unchanged so the pause menu
