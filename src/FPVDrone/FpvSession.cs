@@ -1,3 +1,4 @@
+using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 
@@ -10,57 +11,57 @@ namespace FPVDrone
     internal static class Cfg
     {
         // Items
-        internal static BepInEx.Configuration.ConfigEntry<float> DroneWeight;
-        internal static BepInEx.Configuration.ConfigEntry<float> RemoteWeight;
-        internal static BepInEx.Configuration.ConfigEntry<string> DroneRecipe;
-        internal static BepInEx.Configuration.ConfigEntry<string> DroneStation;
-        internal static BepInEx.Configuration.ConfigEntry<string> RemoteRecipe;
-        internal static BepInEx.Configuration.ConfigEntry<string> RemoteStation;
-        internal static BepInEx.Configuration.ConfigEntry<int> DroneStationLevel;
-        internal static BepInEx.Configuration.ConfigEntry<int> RemoteStationLevel;
+        internal static ConfigEntry<float> DroneWeight;
+        internal static ConfigEntry<float> RemoteWeight;
+        internal static ConfigEntry<string> DroneRecipe;
+        internal static ConfigEntry<string> DroneStation;
+        internal static ConfigEntry<string> RemoteRecipe;
+        internal static ConfigEntry<string> RemoteStation;
+        internal static ConfigEntry<int> DroneStationLevel;
+        internal static ConfigEntry<int> RemoteStationLevel;
 
         // Flight
-        internal static BepInEx.Configuration.ConfigEntry<FlightMode> StartMode;
+        internal static ConfigEntry<FlightMode> StartMode;
         /// <summary>
         /// Renaming a key string, such as "AngleMaxTilt" or "ImpactFuseSpeed" below, orphans values
         /// users have already saved.
         /// </summary>
-        internal static BepInEx.Configuration.ConfigEntry<float> ThrustToWeight;
-        internal static BepInEx.Configuration.ConfigEntry<float> TopSpeed;
-        internal static BepInEx.Configuration.ConfigEntry<float> AcroRate;
-        internal static BepInEx.Configuration.ConfigEntry<float> YawRate;
-        internal static BepInEx.Configuration.ConfigEntry<float> MaxTilt;
-        internal static BepInEx.Configuration.ConfigEntry<float> MouseSens;
-        internal static BepInEx.Configuration.ConfigEntry<bool> InvertMouseY;
-        internal static BepInEx.Configuration.ConfigEntry<float> UptiltAcro;
-        internal static BepInEx.Configuration.ConfigEntry<float> UptiltAngle;
-        internal static BepInEx.Configuration.ConfigEntry<float> Fov;
-        internal static BepInEx.Configuration.ConfigEntry<float> BatterySeconds;
-        internal static BepInEx.Configuration.ConfigEntry<float> SignalRange;
-        internal static BepInEx.Configuration.ConfigEntry<float> MotorVolume;
+        internal static ConfigEntry<float> ThrustToWeight;
+        internal static ConfigEntry<float> TopSpeed;
+        internal static ConfigEntry<float> AcroRate;
+        internal static ConfigEntry<float> YawRate;
+        internal static ConfigEntry<float> MaxTilt;
+        internal static ConfigEntry<float> MouseSens;
+        internal static ConfigEntry<bool> InvertMouseY;
+        internal static ConfigEntry<float> UptiltAcro;
+        internal static ConfigEntry<float> UptiltAngle;
+        internal static ConfigEntry<float> Fov;
+        internal static ConfigEntry<float> BatterySeconds;
+        internal static ConfigEntry<float> SignalRange;
+        internal static ConfigEntry<float> MotorVolume;
 
         // Warhead
-        internal static BepInEx.Configuration.ConfigEntry<float> BlastRadius;
-        internal static BepInEx.Configuration.ConfigEntry<float> BlastDamage;
-        internal static BepInEx.Configuration.ConfigEntry<float> BlastChop;
-        internal static BepInEx.Configuration.ConfigEntry<float> FuseSpeed;
-        internal static BepInEx.Configuration.ConfigEntry<float> ArmDistance;
-        internal static BepInEx.Configuration.ConfigEntry<bool> ProximityFuse;
-        internal static BepInEx.Configuration.ConfigEntry<string> VanillaExplosion;
+        internal static ConfigEntry<float> BlastRadius;
+        internal static ConfigEntry<float> BlastDamage;
+        internal static ConfigEntry<float> BlastChop;
+        internal static ConfigEntry<float> FuseSpeed;
+        internal static ConfigEntry<float> ArmDistance;
+        internal static ConfigEntry<bool> ProximityFuse;
+        internal static ConfigEntry<string> VanillaExplosion;
 
         // Keys
-        internal static BepInEx.Configuration.ConfigEntry<KeyCode> KeyMode;
-        internal static BepInEx.Configuration.ConfigEntry<KeyCode> KeyExit;
-        internal static BepInEx.Configuration.ConfigEntry<KeyCode> KeyChase;
-        internal static BepInEx.Configuration.ConfigEntry<KeyCode> KeyDetonate;
+        internal static ConfigEntry<KeyCode> KeyMode;
+        internal static ConfigEntry<KeyCode> KeyExit;
+        internal static ConfigEntry<KeyCode> KeyChase;
+        internal static ConfigEntry<KeyCode> KeyDetonate;
 
         // Pilot
-        internal static BepInEx.Configuration.ConfigEntry<PilotStance> Stance;
-        internal static BepInEx.Configuration.ConfigEntry<Vector3> HoldOffset;
-        internal static BepInEx.Configuration.ConfigEntry<float> HoldTilt;
-        internal static BepInEx.Configuration.ConfigEntry<float> RemoteScale;
+        internal static ConfigEntry<PilotStance> Stance;
+        internal static ConfigEntry<Vector3> HoldOffset;
+        internal static ConfigEntry<float> HoldTilt;
+        internal static ConfigEntry<float> RemoteScale;
 
-        internal static void Bind(BepInEx.Configuration.ConfigFile c)
+        internal static void Bind(ConfigFile c)
         {
             DroneWeight = c.Bind("Items", "DroneWeight", 4f, "Weight of one FPV drone in the inventory.");
             RemoteWeight = c.Bind("Items", "RemoteWeight", 1f, "Weight of the radio remote.");
