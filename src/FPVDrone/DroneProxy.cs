@@ -86,11 +86,11 @@ namespace FPVDrone
 
             // A negative throttle means the motors are off. Props spin up at 12000/s but coast
             // down at only 2500/s.
-            bool throttle = _thr >= 0f;
-            _spin = Mathf.MoveTowards(_spin, throttle ? 1500f + _thr * 5200f : 0f,
-                                      (throttle ? 12000f : 2500f) * dt);
+            bool motorsOn = _thr >= 0f;
+            _spin = Mathf.MoveTowards(_spin, motorsOn ? 1500f + _thr * 5200f : 0f,
+                                      (motorsOn ? 12000f : 2500f) * dt);
             DroneFlight.SpinProps(_props, _discs, _spin, dt);
-            float power = throttle ? 0.30f + _thr * 0.70f : 0f;
+            float power = motorsOn ? 0.30f + _thr * 0.70f : 0f;
             _motor.volume = Mathf.MoveTowards(_motor.volume, power * Cfg.MotorVolume.Value, dt * 3f);
             // Pitch rises with throttle (floored at 0) and speed. Throttle 0.5 at 20 m/s gives
             // 0.65 + 0.425 + 0.08 = 1.155.
